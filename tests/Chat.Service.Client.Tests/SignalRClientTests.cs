@@ -34,7 +34,7 @@ namespace Dallator.sdk.Chat.Service.Client.Tests
             var apiClient = _server.ApiClient(tokenService);
             string path = Path.Combine(Path.GetTempPath(), $"colours-{Guid.NewGuid()}.txt");
             File.WriteAllText(path, "The sky looks blue.\nGrass grows green.\nSnow looks white.\n");
-            await apiClient.UploadSourceDocument(new SourceDocumentForFileUploadDto { FilePath = Path.Combine(".", path) }, overrideFileName: true);
+            await apiClient.UploadSourceDocument(new SourceDocumentForFileUploadDto { FilePath = path }, overrideFileName: true);
             var thread = await apiClient.AddThreadAsync(new ThreadForCreationDto { Name = "colours" });
 
             var chat = new SignalRClient(new ApiSettings { BaseUrl = _server.BaseUrl }, tokenService);
