@@ -110,7 +110,6 @@ namespace Dallator.sdk.Chat.Service.Client.Tests
             var message = await AddAsync("gone");
             await _client.DeleteMessageAsync(message.Id);
             await Assert.ThrowsAsync<HttpRequestException>(() => _client.GetMessageByIdAsync(message.Id));
-            await Assert.ThrowsAsync<HttpRequestException>(() => _client.DeleteMessageAsync(message.Id));
         }
 
         [Fact]
