@@ -41,7 +41,7 @@ namespace Dallator.sdk.Chat.Service.Client.Auth
                     new KeyValuePair<string, string>("client_id", _config.ClientId),
                     new KeyValuePair<string, string>("client_secret", _config.ClientSecret),
                     new KeyValuePair<string, string>("grant_type", "client_credentials"),
-                    new KeyValuePair<string, string>("scope", "api")
+                    new KeyValuePair<string, string>("scope", _config.Scope ?? "api")
                 ])
             };
 

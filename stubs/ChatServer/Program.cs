@@ -1,7 +1,8 @@
 /*
  * Stand-in for the chat service and its sign-in (token) service, so that the client library can run
  * end to end; it is not the real service. All state lives in memory and is lost when it stops.
- * - POST /connect/token issues random bearer tokens for the client id and secret in the settings.
+ * - POST /connect/token issues random bearer tokens for the client id, secret and scope in the
+ *   settings.
  * - Every path under /_apis/server needs one of those tokens, in the Authorization header or, for
  *   the hub, as the access_token query parameter.
  * - api/external-messages and api/external-threads store messages and threads; their lists apply
@@ -26,6 +27,8 @@ app.MapPost("/connect/token", async (HttpRequest request) =>
     var form = await request.ReadFormAsync();
     if (form["client_id"] != app.Configuration["ClientId"] || form["client_secret"] != app.Configuration["ClientSecret"])
         return Results.Json(new { error = "invalid_client" }, statusCode: 401);
+    if (form["scope"] != app.Configuration["Scope"])
+        return Results.Json(new { error = "invalid_scope" }, statusCode: 400);
     int lifetime = app.Configuration.GetValue("TokenLifetimeSeconds", 3600);
     string token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
     store.Tokens[token] = DateTime.UtcNow.AddSeconds(lifetime);

@@ -1,9 +1,11 @@
 /*
  * Job 1: client-credentials tokens from the stand-in's token endpoint, cached until 60 s before
- * they expire, and a refused request.
+ * they expire, and refused requests.
  */
 using System;
+using System.Net.Http;
 using System.Threading.Tasks;
+using Dallator.sdk.Chat.Service.Client.Auth;
 using Xunit;
 
 namespace Dallator.sdk.Chat.Service.Client.Tests
@@ -25,11 +27,18 @@ namespace Dallator.sdk.Chat.Service.Client.Tests
         }
 
         [Fact]
-        public async Task GetAccessTokenAsync_RefusedSecretThrows()
+        public async Task GetAccessTokenAsync_RefusedSecretOrScopeThrows()
         {
             using var server = new StandInServer();
             var error = await Assert.ThrowsAsync<InvalidOperationException>(() => server.TokenService("wrong-secret").GetAccessTokenAsync());
             Assert.Contains("invalid_client", error.Message);
+
+            var otherScope = new OAuth2TokenService(new HttpClient(), new OAuth2Config
+            {
+                ClientId = "example-client", ClientSecret = "example-secret", TokenEndpoint = server.BaseUrl + "/connect/token", Scope = "admin"
+            });
+            error = await Assert.ThrowsAsync<InvalidOperationException>(otherScope.GetAccessTokenAsync);
+            Assert.Contains("invalid_scope", error.Message);
         }
     }
 }

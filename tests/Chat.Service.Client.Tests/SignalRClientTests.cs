@@ -1,6 +1,7 @@
 /*
  * Jobs 14 and 15: a source document uploaded and trained through ApiClient, then a question asked
- * over the chat hub through SignalRClient, with the client's rules for a connection that is not up.
+ * over the chat hub through SignalRClient, with the client's rules for a connection that is not up
+ * and its constructor on a thread whose context is blocked.
  */
 using System;
 using System.Collections.Generic;
@@ -8,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Chat.Service.Client;
 using Dallator.sdk.Chat.Service.Client.Dtos;
@@ -66,7 +68,28 @@ namespace Dallator.sdk.Chat.Service.Client.Tests
         }
 
         [Fact]
-        public async Task ConnectAsync_WhereNothingListensCompletes()
+        public void Constructor_OnThreadWhoseContextIsBlockedReturns()
+        {
+            var tokenService = _server.TokenService();
+            var thread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+                new SignalRClient(new ApiSettings { BaseUrl = _server.BaseUrl }, tokenService);
+            }) { IsBackground = true };
+            thread.Start();
+            Assert.True(thread.Join(TimeSpan.FromSeconds(30)));
+        }
+
+        // Like a UI thread's context: what is posted to it would run only once the thread is free.
+        private sealed class BlockedContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+            }
+        }
+
+        [Fact]
+        public async Task ConnectAsync_WhereNothingListensThrows()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -76,8 +99,7 @@ namespace Dallator.sdk.Chat.Service.Client.Tests
             await tokenService.GetAccessTokenAsync();
 
             var chat = new SignalRClient(new ApiSettings { BaseUrl = $"http://127.0.0.1:{port}" }, tokenService);
-            await chat.ConnectAsync();
-            await chat.SendMessageAsync(Question("Anyone there?", Guid.NewGuid()));
+            await Assert.ThrowsAnyAsync<Exception>(chat.ConnectAsync);
         }
     }
 }

@@ -28,7 +28,7 @@ namespace Chat.Service.Client
             // Blocking here means the connection is built but not started when the constructor
             // returns; a token failure surfaces from the constructor wrapped in an
             // AggregateException.
-            InitializeAsync(apiSettings).Wait();
+            Task.Run(() => InitializeAsync(apiSettings)).Wait();
         }
 
         private async Task InitializeAsync(ApiSettings apiSettings)
@@ -69,9 +69,10 @@ namespace Chat.Service.Client
             }
             catch (Exception ex)
             {
-                // Failures are only written to the console; the caller gets a completed task and
-                // the connection stays disconnected.
+                // Failures are written to the console and rethrown, as the connection stays
+                // disconnected.
                 Console.WriteLine($"Error connecting: {ex.Message}");
+                throw;
             }
         }
 
