@@ -3,9 +3,7 @@
  * they expire, and refused requests.
  */
 using System;
-using System.Net.Http;
 using System.Threading.Tasks;
-using Dallator.sdk.Chat.Service.Client.Auth;
 using Xunit;
 
 namespace Dallator.sdk.Chat.Service.Client.Tests
@@ -32,12 +30,7 @@ namespace Dallator.sdk.Chat.Service.Client.Tests
             using var server = new StandInServer();
             var error = await Assert.ThrowsAsync<InvalidOperationException>(() => server.TokenService("wrong-secret").GetAccessTokenAsync());
             Assert.Contains("invalid_client", error.Message);
-
-            var otherScope = new OAuth2TokenService(new HttpClient(), new OAuth2Config
-            {
-                ClientId = "example-client", ClientSecret = "example-secret", TokenEndpoint = server.BaseUrl + "/connect/token", Scope = "admin"
-            });
-            error = await Assert.ThrowsAsync<InvalidOperationException>(otherScope.GetAccessTokenAsync);
+            error = await Assert.ThrowsAsync<InvalidOperationException>(() => server.TokenService(scope: "admin").GetAccessTokenAsync());
             Assert.Contains("invalid_scope", error.Message);
         }
     }

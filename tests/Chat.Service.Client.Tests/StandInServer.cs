@@ -29,8 +29,8 @@ namespace Dallator.sdk.Chat.Service.Client.Tests
 
         public string BaseUrl { get; }
 
-        public OAuth2TokenService TokenService(string clientSecret = "example-secret") =>
-            new(new HttpClient(), new OAuth2Config { ClientId = "example-client", ClientSecret = clientSecret, TokenEndpoint = BaseUrl + "/connect/token" });
+        public OAuth2TokenService TokenService(string clientSecret = "example-secret", string scope = null) =>
+            new(new HttpClient(), new OAuth2Config { ClientId = "example-client", ClientSecret = clientSecret, TokenEndpoint = BaseUrl + "/connect/token", Scope = scope });
 
         public ApiClient ApiClient(OAuth2TokenService tokenService) =>
             new(new HttpClient(), new ApiSettings { BaseUrl = BaseUrl }, tokenService);
