@@ -39,7 +39,7 @@ namespace Dallator.sdk.Chat.Service.Client.Dtos
 
     public class MessageForCreationDto 
     {
-        public Guid BotId { get; set; } = Guid.Parse("00000000-0000-0000-0000-000000000000"); // Default BotId
+        public Guid BotId { get; set; } = Guid.Empty; // Default BotId
 
         /// <summary>
         /// This value is sent as is when the caller does not set a user id.

@@ -19,7 +19,7 @@ namespace Dallator.sdk.Chat.Service.Client.Dtos
 
     public class ThreadForCreationDto
     {
-        public Guid BotId { get; set; } = Guid.Parse("00000000-0000-0000-0000-000000000000"); // Default BotId
+        public Guid BotId { get; set; } = Guid.Empty; // Default BotId
 
         public string ExternalUserId { get; set; } = "Sample-User"; // Default UserId
 
