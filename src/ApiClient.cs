@@ -86,8 +86,7 @@ namespace Dallator.sdk.Chat.Service.Client
             response.EnsureSuccessStatusCode();
             string jsonString = await response.Content.ReadAsStringAsync();
             // A JSON null body yields a null list rather than an empty one.
-            var dataResponse = JsonConvert.DeserializeObject<List<MessageDto>>(jsonString);
-            return dataResponse;
+            return JsonConvert.DeserializeObject<List<MessageDto>>(jsonString);
         }
 
         /// <summary>
@@ -103,8 +102,7 @@ namespace Dallator.sdk.Chat.Service.Client
             HttpResponseMessage response = await _httpClient.GetAsync($"{_apiSettings.BaseUrl}/{apiBase}/api/external-messages/thread/{threadId}");
             response.EnsureSuccessStatusCode();
             string jsonString = await response.Content.ReadAsStringAsync();
-            var dataResponse = JsonConvert.DeserializeObject<List<MessageDto>>(jsonString);
-            return dataResponse;
+            return JsonConvert.DeserializeObject<List<MessageDto>>(jsonString);
         }
 
         /// <summary>
@@ -121,8 +119,7 @@ namespace Dallator.sdk.Chat.Service.Client
             HttpResponseMessage response = await _httpClient.PostAsync(_apiSettings.BaseUrl + "/" + apiBase + "/api/external-messages", jsonContent);
             response.EnsureSuccessStatusCode();
             string jsonString = await response.Content.ReadAsStringAsync();
-            var dataResponse = JsonConvert.DeserializeObject<MessageDto>(jsonString);
-            return dataResponse;
+            return JsonConvert.DeserializeObject<MessageDto>(jsonString);
         }
 
         /// <summary>
@@ -136,8 +133,7 @@ namespace Dallator.sdk.Chat.Service.Client
             HttpResponseMessage response = await _httpClient.GetAsync($"{_apiSettings.BaseUrl}/{apiBase}/api/external-messages/{messageId}");
             response.EnsureSuccessStatusCode();
             string jsonString = await response.Content.ReadAsStringAsync();
-            var dataResponse = JsonConvert.DeserializeObject<MessageDto>(jsonString);
-            return dataResponse;
+            return JsonConvert.DeserializeObject<MessageDto>(jsonString);
         }
 
         /// <summary>
@@ -213,8 +209,7 @@ namespace Dallator.sdk.Chat.Service.Client
             HttpResponseMessage response = await _httpClient.GetAsync(_apiSettings.BaseUrl + "/" + apiBase + "/api/external-threads" + queryString);
             response.EnsureSuccessStatusCode();
             string jsonString = await response.Content.ReadAsStringAsync();
-            var dataResponse = JsonConvert.DeserializeObject<List<ThreadDto>>(jsonString);
-            return dataResponse;
+            return JsonConvert.DeserializeObject<List<ThreadDto>>(jsonString);
         }
 
         /// <summary>
@@ -230,8 +225,7 @@ namespace Dallator.sdk.Chat.Service.Client
             HttpResponseMessage response = await _httpClient.PostAsync(_apiSettings.BaseUrl + "/" + apiBase + "/api/external-threads", jsonContent);
             response.EnsureSuccessStatusCode();
             string jsonString = await response.Content.ReadAsStringAsync();
-            var dataResponse = JsonConvert.DeserializeObject<ThreadDto>(jsonString);
-            return dataResponse;
+            return JsonConvert.DeserializeObject<ThreadDto>(jsonString);
         }
 
         /// <summary>
@@ -245,8 +239,7 @@ namespace Dallator.sdk.Chat.Service.Client
             HttpResponseMessage response = await _httpClient.GetAsync($"{_apiSettings.BaseUrl}/{apiBase}/api/external-threads/{threadId}");
             response.EnsureSuccessStatusCode();
             string jsonString = await response.Content.ReadAsStringAsync();
-            var dataResponse = JsonConvert.DeserializeObject<ThreadDto>(jsonString);
-            return dataResponse;
+            return JsonConvert.DeserializeObject<ThreadDto>(jsonString);
         }
 
         /// <summary>
@@ -282,8 +275,7 @@ namespace Dallator.sdk.Chat.Service.Client
             // caller's record in place, because a record is a reference type.
             if (overrideFileName)
             {
-                string fileName = Path.GetFileName(sourceDocument.FilePath);
-                sourceDocument.Name = fileName;
+                sourceDocument.Name = Path.GetFileName(sourceDocument.FilePath);
             }
             // Order matters: the node must exist before its id can be used for the upload, and
             // training runs only after the file is on the node. A failure at any step throws and
