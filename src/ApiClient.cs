@@ -282,7 +282,7 @@ namespace Dallator.sdk.Chat.Service.Client
             // skips the remaining steps, leaving whatever the earlier steps created in place.
             Guid nodeId = await CreateNodeAsync(sourceDocument);
             await UploadDocumentToNodeAsync(nodeId, sourceDocument.FilePath);
-            await TrainNode(nodeId);
+            await TrainNodeAsync(nodeId);
         }
 
         private async Task UploadDocumentToNodeAsync(Guid nodeId, string documentPath)
@@ -362,13 +362,13 @@ namespace Dallator.sdk.Chat.Service.Client
         /// Starts training by POSTing to the node's own path; HttpClient sends a request with no
         /// body when content is null.
         /// </summary>
-        private async Task TrainNode(Guid NodeId)
+        private async Task TrainNodeAsync(Guid nodeId)
         {
             // Setup the request
             await AddAuthorizationHeaderAsync();
 
             // Make the request
-            HttpResponseMessage response = await _httpClient.PostAsync($"{_apiSettings.BaseUrl}/{apiBase}/api/nodes/{NodeId}", null);
+            HttpResponseMessage response = await _httpClient.PostAsync($"{_apiSettings.BaseUrl}/{apiBase}/api/nodes/{nodeId}", null);
 
             // Ensure the request was successful
             response.EnsureSuccessStatusCode();
