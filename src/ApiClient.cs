@@ -38,7 +38,7 @@ namespace Dallator.sdk.Chat.Service.Client
         /// BaseUrl is expected without a trailing slash, because a "/" is always inserted before
         /// this segment; for example, BaseUrl "B" gives "B/_apis/server/api/external-messages".
         /// </summary>
-        private readonly string apiBase = "_apis/server";
+        private readonly string _apiBase = "_apis/server";
 
         /// <summary>
         /// Initializes a new instance of the ApiClient class.
@@ -80,7 +80,7 @@ namespace Dallator.sdk.Chat.Service.Client
             // "?PageNumber=2&PageSize=10".
             var queryParams = FilterQueryHelper.GatherQueryParams(filters, sortOrder, pageNumber, pageSize);
             var queryString = QueryStringHelper.CreateQueryString(queryParams);
-            HttpResponseMessage response = await _httpClient.GetAsync(_apiSettings.BaseUrl + "/" + apiBase + "/api/external-messages" + queryString);
+            HttpResponseMessage response = await _httpClient.GetAsync(_apiSettings.BaseUrl + "/" + _apiBase + "/api/external-messages" + queryString);
             // Throws HttpRequestException for any non-2xx status, so the deserialization below
             // runs only on success.
             response.EnsureSuccessStatusCode();
@@ -99,7 +99,7 @@ namespace Dallator.sdk.Chat.Service.Client
             await AddAuthorizationHeaderAsync();
             // The Guid is formatted in its default hyphenated form without braces, directly into
             // the path.
-            HttpResponseMessage response = await _httpClient.GetAsync($"{_apiSettings.BaseUrl}/{apiBase}/api/external-messages/thread/{threadId}");
+            HttpResponseMessage response = await _httpClient.GetAsync($"{_apiSettings.BaseUrl}/{_apiBase}/api/external-messages/thread/{threadId}");
             response.EnsureSuccessStatusCode();
             string jsonString = await response.Content.ReadAsStringAsync();
             return JsonConvert.DeserializeObject<List<MessageDto>>(jsonString);
@@ -116,7 +116,7 @@ namespace Dallator.sdk.Chat.Service.Client
             // The whole DTO is serialized as the POST body, including the BotId and ExternalUserId
             // defaults when the caller leaves them unset.
             var jsonContent = new StringContent(JsonConvert.SerializeObject(message), Encoding.UTF8, "application/json");
-            HttpResponseMessage response = await _httpClient.PostAsync(_apiSettings.BaseUrl + "/" + apiBase + "/api/external-messages", jsonContent);
+            HttpResponseMessage response = await _httpClient.PostAsync(_apiSettings.BaseUrl + "/" + _apiBase + "/api/external-messages", jsonContent);
             response.EnsureSuccessStatusCode();
             string jsonString = await response.Content.ReadAsStringAsync();
             return JsonConvert.DeserializeObject<MessageDto>(jsonString);
@@ -130,7 +130,7 @@ namespace Dallator.sdk.Chat.Service.Client
         public async Task<MessageDto> GetMessageByIdAsync(Guid messageId)
         {
             await AddAuthorizationHeaderAsync();
-            HttpResponseMessage response = await _httpClient.GetAsync($"{_apiSettings.BaseUrl}/{apiBase}/api/external-messages/{messageId}");
+            HttpResponseMessage response = await _httpClient.GetAsync($"{_apiSettings.BaseUrl}/{_apiBase}/api/external-messages/{messageId}");
             response.EnsureSuccessStatusCode();
             string jsonString = await response.Content.ReadAsStringAsync();
             return JsonConvert.DeserializeObject<MessageDto>(jsonString);
@@ -175,7 +175,7 @@ namespace Dallator.sdk.Chat.Service.Client
             // The whole DTO is sent, including false flags and null fields that the caller left
             // unset.
             var jsonContent = new StringContent(JsonConvert.SerializeObject(message), Encoding.UTF8, "application/json");
-            HttpResponseMessage response = await _httpClient.PutAsync($"{_apiSettings.BaseUrl}/{apiBase}/api/external-messages/{messageId}", jsonContent);
+            HttpResponseMessage response = await _httpClient.PutAsync($"{_apiSettings.BaseUrl}/{_apiBase}/api/external-messages/{messageId}", jsonContent);
             response.EnsureSuccessStatusCode();
         }
 
@@ -186,7 +186,7 @@ namespace Dallator.sdk.Chat.Service.Client
         public async Task DeleteMessageAsync(Guid messageId)
         {
             await AddAuthorizationHeaderAsync();
-            HttpResponseMessage response = await _httpClient.DeleteAsync($"{_apiSettings.BaseUrl}/{apiBase}/api/external-messages/{messageId}");
+            HttpResponseMessage response = await _httpClient.DeleteAsync($"{_apiSettings.BaseUrl}/{_apiBase}/api/external-messages/{messageId}");
             // Any 2xx status counts as success; the response body is not read.
             response.EnsureSuccessStatusCode();
         }
@@ -206,7 +206,7 @@ namespace Dallator.sdk.Chat.Service.Client
             // differ.
             var queryParams = FilterQueryHelper.GatherQueryParams(filters, sortOrder, pageNumber, pageSize);
             var queryString = QueryStringHelper.CreateQueryString(queryParams);
-            HttpResponseMessage response = await _httpClient.GetAsync(_apiSettings.BaseUrl + "/" + apiBase + "/api/external-threads" + queryString);
+            HttpResponseMessage response = await _httpClient.GetAsync(_apiSettings.BaseUrl + "/" + _apiBase + "/api/external-threads" + queryString);
             response.EnsureSuccessStatusCode();
             string jsonString = await response.Content.ReadAsStringAsync();
             return JsonConvert.DeserializeObject<List<ThreadDto>>(jsonString);
@@ -222,7 +222,7 @@ namespace Dallator.sdk.Chat.Service.Client
             // The BotId and ExternalUserId defaults of ThreadForCreationDto are sent when the
             // caller leaves them unset.
             var jsonContent = new StringContent(JsonConvert.SerializeObject(thread), Encoding.UTF8, "application/json");
-            HttpResponseMessage response = await _httpClient.PostAsync(_apiSettings.BaseUrl + "/" + apiBase + "/api/external-threads", jsonContent);
+            HttpResponseMessage response = await _httpClient.PostAsync(_apiSettings.BaseUrl + "/" + _apiBase + "/api/external-threads", jsonContent);
             response.EnsureSuccessStatusCode();
             string jsonString = await response.Content.ReadAsStringAsync();
             return JsonConvert.DeserializeObject<ThreadDto>(jsonString);
@@ -236,7 +236,7 @@ namespace Dallator.sdk.Chat.Service.Client
         public async Task<ThreadDto> GetThreadByIdAsync(Guid threadId)
         {
             await AddAuthorizationHeaderAsync();
-            HttpResponseMessage response = await _httpClient.GetAsync($"{_apiSettings.BaseUrl}/{apiBase}/api/external-threads/{threadId}");
+            HttpResponseMessage response = await _httpClient.GetAsync($"{_apiSettings.BaseUrl}/{_apiBase}/api/external-threads/{threadId}");
             response.EnsureSuccessStatusCode();
             string jsonString = await response.Content.ReadAsStringAsync();
             return JsonConvert.DeserializeObject<ThreadDto>(jsonString);
@@ -250,7 +250,7 @@ namespace Dallator.sdk.Chat.Service.Client
         {
             await AddAuthorizationHeaderAsync();
             var jsonContent = new StringContent(JsonConvert.SerializeObject(thread), Encoding.UTF8, "application/json");
-            HttpResponseMessage response = await _httpClient.PutAsync($"{_apiSettings.BaseUrl}/{apiBase}/api/external-threads/{threadId}", jsonContent);
+            HttpResponseMessage response = await _httpClient.PutAsync($"{_apiSettings.BaseUrl}/{_apiBase}/api/external-threads/{threadId}", jsonContent);
             response.EnsureSuccessStatusCode();
         }
 
@@ -260,7 +260,7 @@ namespace Dallator.sdk.Chat.Service.Client
         public async Task DeleteThreadAsync(Guid threadId)
         {
             await AddAuthorizationHeaderAsync();
-            HttpResponseMessage response = await _httpClient.DeleteAsync($"{_apiSettings.BaseUrl}/{apiBase}/api/external-threads/{threadId}");
+            HttpResponseMessage response = await _httpClient.DeleteAsync($"{_apiSettings.BaseUrl}/{_apiBase}/api/external-threads/{threadId}");
             response.EnsureSuccessStatusCode();
         }
 
@@ -314,7 +314,7 @@ namespace Dallator.sdk.Chat.Service.Client
                     form.Add(fileContent, "File", fileName);
 
                     // Make the request
-                    var response = await _httpClient.PutAsync($"{_apiSettings.BaseUrl}/{apiBase}/api/nodes", form);
+                    var response = await _httpClient.PutAsync($"{_apiSettings.BaseUrl}/{_apiBase}/api/nodes", form);
 
                     // Ensure the request was successful
                     response.EnsureSuccessStatusCode();
@@ -342,7 +342,7 @@ namespace Dallator.sdk.Chat.Service.Client
             var jsonContent = new StringContent(JsonConvert.SerializeObject(sourceDocument), Encoding.UTF8, "application/json");
 
             // Make the request
-            HttpResponseMessage response = await _httpClient.PostAsync(_apiSettings.BaseUrl + "/" + apiBase + "/api/nodes", jsonContent);
+            HttpResponseMessage response = await _httpClient.PostAsync(_apiSettings.BaseUrl + "/" + _apiBase + "/api/nodes", jsonContent);
 
             // Ensure the request was successful
             response.EnsureSuccessStatusCode();
@@ -368,7 +368,7 @@ namespace Dallator.sdk.Chat.Service.Client
             await AddAuthorizationHeaderAsync();
 
             // Make the request
-            HttpResponseMessage response = await _httpClient.PostAsync($"{_apiSettings.BaseUrl}/{apiBase}/api/nodes/{nodeId}", null);
+            HttpResponseMessage response = await _httpClient.PostAsync($"{_apiSettings.BaseUrl}/{_apiBase}/api/nodes/{nodeId}", null);
 
             // Ensure the request was successful
             response.EnsureSuccessStatusCode();
