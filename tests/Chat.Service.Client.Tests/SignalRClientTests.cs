@@ -95,10 +95,7 @@ namespace Dallator.sdk.Chat.Service.Client.Tests
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            var tokenService = _server.TokenService();
-            await tokenService.GetAccessTokenAsync();
-
-            var chat = new SignalRClient(new ApiSettings { BaseUrl = $"http://127.0.0.1:{port}" }, tokenService);
+            var chat = new SignalRClient(new ApiSettings { BaseUrl = $"http://127.0.0.1:{port}" }, _server.TokenService());
             await Assert.ThrowsAnyAsync<Exception>(chat.ConnectAsync);
         }
     }
